@@ -57,11 +57,12 @@ namespace UnityEngine {
         public void SetActive(bool value) {
             if (active == value) return;
             active = value;
+            GameLoop.version++;
             GameLoop.Echo((value ? "+" : "-") + name);
             if (activeInHierarchy) GameLoop.AwakeTree(this);
         }
 
-        internal void SetActiveSilently(bool value) => active = value;
+        internal void SetActiveSilently(bool value) { active = value; GameLoop.version++; }
 
         public T AddComponent<T>() where T : Component, new() {
             var c = new T();
@@ -73,6 +74,7 @@ namespace UnityEngine {
         internal void Attach(Component c) {
             c.gameObject = this;
             components.Add(c);
+            GameLoop.version++;
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
@@ -123,10 +125,33 @@ namespace UnityEngine {
 
     public class Transform : Component, IEnumerable {
         internal readonly List<Transform> children = new List<Transform>();
+        private Vector3 localPos, localScl = Vector3.one, worldPos, worldScl;
+        private Quaternion localRot = Quaternion.identity, worldRot;
+        private bool cached;
         public Transform parent { get; private set; }
-        public Vector3 localPosition;
-        public Quaternion localRotation = Quaternion.identity;
-        public Vector3 localScale = Vector3.one;
+
+        public Vector3 localPosition { get => localPos; set { localPos = value; Changed(); } }
+        public Quaternion localRotation { get => localRot; set { localRot = value; Changed(); } }
+        public Vector3 localScale { get => localScl; set { localScl = value; Changed(); } }
+
+        // World values are kept until this transform or one above it changes.
+        private void Changed() {
+            if (!cached) return;
+            cached = false;
+            foreach (var c in children) c.Changed();
+        }
+        private void Refresh() {
+            if (cached) return;
+            if (parent == null) {
+                worldPos = localPos; worldRot = localRot; worldScl = localScl;
+            } else {
+                parent.Refresh();
+                worldPos = parent.TransformPoint(localPos);
+                worldRot = parent.worldRot * localRot;
+                worldScl = Vector3.Scale(parent.worldScl, localScl);
+            }
+            cached = true;
+        }
 
         public void SetParent(Transform newParent) {
             Vector3 p = position;
@@ -134,6 +159,9 @@ namespace UnityEngine {
             parent?.children.Remove(this);
             parent = newParent;
             newParent?.children.Add(this);
+            GameLoop.version++;
+            cached = true;
+            Changed();
             position = p;
             rotation = r;
         }
@@ -141,29 +169,32 @@ namespace UnityEngine {
         internal void SetParentLocal(Transform newParent) {
             parent = newParent;
             newParent.children.Add(this);
+            GameLoop.version++;
+            cached = true;
+            Changed();
         }
 
         public Vector3 position {
-            get => parent == null ? localPosition : parent.TransformPoint(localPosition);
+            get { Refresh(); return worldPos; }
             set => localPosition = parent == null ? value : parent.InverseTransformPoint(value);
         }
         public Quaternion rotation {
-            get => parent == null ? localRotation : parent.rotation * localRotation;
+            get { Refresh(); return worldRot; }
             set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
-        public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
+        public Vector3 lossyScale { get { Refresh(); return worldScl; } }
         public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
 
         public Vector3 TransformPoint(Vector3 p) {
-            Vector3 local = localPosition + localRotation * Vector3.Scale(localScale, p);
-            return parent == null ? local : parent.TransformPoint(local);
+            Refresh();
+            return worldPos + worldRot * Vector3.Scale(worldScl, p);
         }
         public Vector3 InverseTransformPoint(Vector3 p) {
-            Vector3 local = parent == null ? p : parent.InverseTransformPoint(p);
-            Vector3 d = Quaternion.Inverse(localRotation) * (local - localPosition);
-            return new Vector3(d.x / localScale.x, d.y / localScale.y, d.z / localScale.z);
+            Refresh();
+            Vector3 d = Quaternion.Inverse(worldRot) * (p - worldPos);
+            return new Vector3(d.x / worldScl.x, d.y / worldScl.y, d.z / worldScl.z);
         }
 
         public void Rotate(float x, float y, float z) => localRotation = localRotation * Quaternion.Euler(x, y, z);

@@ -57,9 +57,10 @@ namespace UnityEngine {
         /// <summary>A turned box counts as the world-aligned box around it.</summary>
         public override Bounds bounds {
             get {
-                var b = new Bounds(WorldCenter, Vector3.zero);
                 Vector3 h = HalfSize;
                 Quaternion r = transform.rotation;
+                if (r.x == 0f && r.y == 0f && r.z == 0f) return new Bounds(WorldCenter, h * 2f);
+                var b = new Bounds(WorldCenter, Vector3.zero);
                 for (int i = 0; i < 8; i++)
                     b.Encapsulate(WorldCenter + r * new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z));
                 return b;
@@ -78,19 +79,11 @@ namespace UnityEngine {
             Vector3 o = inv * (origin - WorldCenter), d = inv * dir, h = HalfSize;
             distance = 0f;
             if (Contains(origin)) return false;
-            float near = float.NegativeInfinity, far = float.PositiveInfinity;
-            float[] oo = { o.x, o.y, o.z }, dd = { d.x, d.y, d.z }, hh = { h.x, h.y, h.z };
-            for (int i = 0; i < 3; i++) {
-                if (Math.Abs(dd[i]) < 1e-8f) {
-                    if (Math.Abs(oo[i]) > hh[i]) return false;
-                    continue;
-                }
-                float t1 = (-hh[i] - oo[i]) / dd[i], t2 = (hh[i] - oo[i]) / dd[i];
-                near = Math.Max(near, Math.Min(t1, t2));
-                far = Math.Min(far, Math.Max(t1, t2));
-            }
+            float near = 0f, far = float.PositiveInfinity;
+            if (!Physics.Slab(o.x, d.x, -h.x, h.x, ref near, ref far) || !Physics.Slab(o.y, d.y, -h.y, h.y, ref near, ref far)
+                || !Physics.Slab(o.z, d.z, -h.z, h.z, ref near, ref far)) return false;
             distance = near;
-            return near <= far && near >= 0f;
+            return true;
         }
     }
 
@@ -113,8 +106,16 @@ namespace UnityEngine {
         private static HashSet<(Collider, Collider)> contacts = new HashSet<(Collider, Collider)>();
         private static HashSet<(Collider, Collider)> overlaps = new HashSet<(Collider, Collider)>();
 
-        private static List<Collider> Colliders() =>
-            GameLoop.Objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<Collider>()).ToList();
+        private static int collidersVersion = -1;
+        private static List<Collider> colliders;
+
+        private static List<Collider> Colliders() {
+            if (collidersVersion != GameLoop.version) {
+                colliders = GameLoop.Objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<Collider>()).ToList();
+                collidersVersion = GameLoop.version;
+            }
+            return colliders;
+        }
 
         private static (Collider, Collider) Pair(Collider a, Collider b) => a.id < b.id ? (a, b) : (b, a);
 
@@ -129,8 +130,9 @@ namespace UnityEngine {
             var nowContacts = new HashSet<(Collider, Collider)>();
             var nowOverlaps = new HashSet<(Collider, Collider)>();
             foreach (var (sphere, rb) in bodies) {
+                Bounds reach = sphere.bounds;
                 foreach (var other in colliders) {
-                    if (other.gameObject == sphere.gameObject || !Penetration(sphere, other, out Vector3 normal, out float depth)) continue;
+                    if (other.gameObject == sphere.gameObject || !Overlaps(reach, other.bounds) || !Penetration(sphere, other, out Vector3 normal, out float depth)) continue;
                     if (sphere.isTrigger || other.isTrigger) { nowOverlaps.Add(Pair(sphere, other)); continue; }
                     var otherRb = other.GetComponent<Rigidbody>();
                     bool otherMoves = otherRb != null && !otherRb.isKinematic;
@@ -198,7 +200,7 @@ namespace UnityEngine {
             Vector3 dir = direction.normalized;
             var hits = new List<RaycastHit>();
             foreach (var c in Colliders().Where(c => Query(c, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal)))
-                if (c.Ray(origin, dir, out float d) && d <= maxDistance)
+                if (SegmentMeetsBox(origin, origin + dir * maxDistance, c.bounds, out _, out _) && c.Ray(origin, dir, out float d) && d <= maxDistance)
                     hits.Add(new RaycastHit { collider = c, distance = d, point = origin + dir * d });
             return hits.ToArray();
         }
@@ -213,12 +215,14 @@ namespace UnityEngine {
             foreach (var c in Colliders().Where(c => Query(c, layerMask, queryTriggerInteraction))) {
                 Bounds b = c.bounds;
                 var grown = new Bounds(b.center, b.size + Vector3.one * (2 * radius));
-                if (!SegmentMeetsBox(origin, end, grown)) continue;
-                int steps = Math.Max(1, (int)Math.Ceiling(maxDistance / (radius * 0.25f)));
+                if (!SegmentMeetsBox(origin, end, grown, out float near, out float far)) continue;
+                // Samples only the part of the sweep that passes the collider's grown box.
+                int steps = Math.Max(1, (int)Math.Ceiling((far - near) * maxDistance / (radius * 0.25f)));
                 for (int i = 0; i <= steps; i++) {
-                    Vector3 p = origin + dir * (maxDistance * i / steps);
+                    float along = maxDistance * (near + (far - near) * i / steps);
+                    Vector3 p = origin + dir * along;
                     if ((c.ClosestPoint(p) - p).magnitude <= radius) {
-                        hits.Add(new RaycastHit { collider = c, distance = maxDistance * i / steps, point = c.ClosestPoint(p) });
+                        hits.Add(new RaycastHit { collider = c, distance = along, point = c.ClosestPoint(p) });
                         break;
                     }
                 }
@@ -226,18 +230,23 @@ namespace UnityEngine {
             return hits.ToArray();
         }
 
-        private static bool SegmentMeetsBox(Vector3 a, Vector3 b, Bounds box) {
-            float near = 0f, far = 1f;
-            float[] o = { a.x, a.y, a.z }, d = { b.x - a.x, b.y - a.y, b.z - a.z }, lo = { box.min.x, box.min.y, box.min.z }, hi = { box.max.x, box.max.y, box.max.z };
-            for (int i = 0; i < 3; i++) {
-                if (Math.Abs(d[i]) < 1e-8f) {
-                    if (o[i] < lo[i] || o[i] > hi[i]) return false;
-                    continue;
-                }
-                float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
-                near = Math.Max(near, Math.Min(t1, t2));
-                far = Math.Min(far, Math.Max(t1, t2));
-            }
+        private static bool Overlaps(Bounds a, Bounds b) =>
+            a.min.x <= b.max.x && b.min.x <= a.max.x && a.min.y <= b.max.y && b.min.y <= a.max.y && a.min.z <= b.max.z && b.min.z <= a.max.z;
+
+        private static bool SegmentMeetsBox(Vector3 a, Vector3 b, Bounds box, out float near, out float far) {
+            near = 0f;
+            far = 1f;
+            Vector3 d = b - a, lo = box.min, hi = box.max;
+            return Slab(a.x, d.x, lo.x, hi.x, ref near, ref far) && Slab(a.y, d.y, lo.y, hi.y, ref near, ref far)
+                && Slab(a.z, d.z, lo.z, hi.z, ref near, ref far);
+        }
+
+        /// <summary>Narrows near..far, along o + t d, to where the line lies between lo and hi on one axis.</summary>
+        internal static bool Slab(float o, float d, float lo, float hi, ref float near, ref float far) {
+            if (Math.Abs(d) < 1e-8f) return o >= lo && o <= hi;
+            float t1 = (lo - o) / d, t2 = (hi - o) / d;
+            near = Math.Max(near, Math.Min(t1, t2));
+            far = Math.Min(far, Math.Max(t1, t2));
             return near <= far;
         }
     }
