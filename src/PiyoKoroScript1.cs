@@ -91,8 +91,8 @@ public class PiyoKoroScript1 : MonoBehaviour {
         Rigidbody enemyRb = collision.gameObject.GetComponent<Rigidbody>();
         if (enemyRb != null && enemyRb.isKinematic) return;
 
-        // Landing from above: the player's lowest point is over the enemy's middle.
-        if (GetComponent<Collider>().bounds.min.y > collision.collider.bounds.center.y) {
+        // Landing from above: coming down with the player's middle over the enemy's middle.
+        if (rb.linearVelocity.y <= 0f && GetComponent<Collider>().bounds.center.y > collision.collider.bounds.center.y) {
             EnemyMoveScript enemy = collision.gameObject.GetComponent<EnemyMoveScript>();
             if (enemy != null) {
                 enemy.Defeat();

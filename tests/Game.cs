@@ -38,6 +38,19 @@ public sealed class Game : IDisposable {
         return Maze;
     }
 
+    /// <summary>Steers the player the given way across the floor, as a user would against the turning camera.</summary>
+    public void Walk(Vector3 direction, float seconds) {
+        for (float t = 0f; t < seconds; t += 0.05f) {
+            Vector3 forward = Camera.main.transform.forward;
+            forward.y = 0f;
+            forward.Normalize();
+            Vector3 right = Vector3.Cross(Vector3.up, forward);
+            Run(FormattableString.Invariant($"axis Vertical {Vector3.Dot(direction, forward)}"),
+                FormattableString.Invariant($"axis Horizontal {Vector3.Dot(direction, right)}"), "wait 0.05");
+        }
+        Run("axis Vertical 0", "axis Horizontal 0");
+    }
+
     public static T Get<T>(object target, string field) =>
         (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(target);
 
