@@ -114,6 +114,10 @@ namespace UnityEngine {
                 }
                 GameLoop.Echo($"(x {minX}..{maxX} left to right, z {maxZ}..{minZ} top to bottom)");
             }
+            if (Camera.main != null) {
+                Vector3 view = Camera.main.transform.forward;
+                GameLoop.Echo(FormattableString.Invariant($"(the camera looks along x {view.x:0.00} z {view.z:0.00})"));
+            }
             foreach (var o in GameLoop.Objects.Where(o => o.activeInHierarchy)) {
                 var text = o.GetComponent<TMP_Text>();
                 var slider = o.GetComponent<Slider>();

@@ -95,14 +95,11 @@ namespace UnityEngine {
 
     public struct RaycastHit {
         public Collider collider;
-        public float distance;
-        public Vector3 point;
-        public Transform transform => collider.transform;
     }
 
     public static class Physics {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
+        private static readonly Vector3 gravity = new Vector3(0f, -9.81f, 0f);
         private static HashSet<(Collider, Collider)> contacts = new HashSet<(Collider, Collider)>();
         private static HashSet<(Collider, Collider)> overlaps = new HashSet<(Collider, Collider)>();
 
@@ -201,7 +198,7 @@ namespace UnityEngine {
             var hits = new List<RaycastHit>();
             foreach (var c in Colliders().Where(c => Query(c, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal)))
                 if (SegmentMeetsBox(origin, origin + dir * maxDistance, c.bounds, out _, out _) && c.Ray(origin, dir, out float d) && d <= maxDistance)
-                    hits.Add(new RaycastHit { collider = c, distance = d, point = origin + dir * d });
+                    hits.Add(new RaycastHit { collider = c });
             return hits.ToArray();
         }
 
@@ -222,7 +219,7 @@ namespace UnityEngine {
                     float along = maxDistance * (near + (far - near) * i / steps);
                     Vector3 p = origin + dir * along;
                     if ((c.ClosestPoint(p) - p).magnitude <= radius) {
-                        hits.Add(new RaycastHit { collider = c, distance = along, point = c.ClosestPoint(p) });
+                        hits.Add(new RaycastHit { collider = c });
                         break;
                     }
                 }
