@@ -701,7 +701,6 @@ public class MazeAppScript : MonoBehaviour
             messageText.gameObject.SetActive(false);
         }
         
-        power = initialPower;
         endFlg = false; 
         
         if (menuButtonObj != null) menuButtonObj.SetActive(true);
@@ -1722,6 +1721,8 @@ public class MazeAppScript : MonoBehaviour
             if (its != null)
             {
                 its.Setup(recToUse, scoToUse, colToUse, itm.type);
+                // The saved height already holds the item's heightOffset that Setup adds.
+                item.transform.position = iPos;
             }
 
             // Items are looked up here as BoxCollider while SetupItems sets a SphereCollider, so a
@@ -1757,7 +1758,8 @@ public class MazeAppScript : MonoBehaviour
         if (menuButtonObj != null) menuButtonObj.SetActive(true);
 
         Time.timeScale = 1f;
-        // Replays the stage intro, which calls ReSet and restores full power at the end.
+        // Replays the stage intro, which calls ReSet at the end; the auto-save holds the full power of
+        // the stage start.
         StartCoroutine(NormalStageStartSequence());
     }
 
@@ -2788,6 +2790,8 @@ public class MazeAppScript : MonoBehaviour
             if (its != null)
             {
                 its.Setup(recToUse, scoToUse, colToUse, itm.type);
+                // The saved height already holds the item's heightOffset that Setup adds.
+                item.transform.position = iPos;
             }
 
             BoxCollider col = item.GetComponent<BoxCollider>();
@@ -2812,8 +2816,7 @@ public class MazeAppScript : MonoBehaviour
         if (menuButtonObj != null) menuButtonObj.SetActive(true);
         Time.timeScale = 1f;
 
-        // Holds play until the intro sequence calls ReSet, which also refills power to
-        // initialPower.
+        // Holds play until the intro sequence calls ReSet; the saved power is kept.
         endFlg = true;
         StartCoroutine(NormalStageStartSequence());
 
@@ -3351,6 +3354,7 @@ public class MazeAppScript : MonoBehaviour
         if (seSource != null && seMenuSelect != null) seSource.PlayOneShot(seMenuSelect, 1f);
         isStageSelectOpen = false;
         if (stageSelectPanel != null) stageSelectPanel.SetActive(false);
+        isExtraStage = false;
         StartCoroutine(TransitionToNextStageRoutine(tempSelectedStage, false));
     }
 
@@ -3482,6 +3486,7 @@ public class MazeAppScript : MonoBehaviour
     {
         // EASY 12ステージへジャンプ
         isHardMode = false;
+        isExtraStage = false;
         StartStage(12);
 
         // アイテムのカウントを即完了状態にする
@@ -3521,6 +3526,7 @@ public class MazeAppScript : MonoBehaviour
     {
         // 撃破数不足の状態で HARD 24ステージへジャンプ（HARDエンディング確認用）
         isHardMode = true;
+        isExtraStage = false;
         StartStage(24);
 
         // 99 spawned and 0 defeated fails the extra-stage check, so clearing stage 24 leads to the
@@ -3563,6 +3569,7 @@ public class MazeAppScript : MonoBehaviour
     {
         // 全撃破状態で HARD 24ステージへジャンプ（エクストラステージ確認用）
         isHardMode = true;
+        isExtraStage = false;
         StartStage(24);
 
         // Equal counts pass the extra-stage check at the stage 24 clear.
@@ -3604,6 +3611,7 @@ public class MazeAppScript : MonoBehaviour
     {
         // 全撃破状態で HARD 12ステージへジャンプ（エクストラステージ確認用）
         isHardMode = true;
+        isExtraStage = false;
         StartStage(12);
 
         totalEnemiesSpawnedInSector = 99; // カウントを一致させ EXTRA 入場を強制

@@ -27,7 +27,8 @@ public class PiyoKoroScript1 : MonoBehaviour {
 
     // Intros, the goal cutscene, game over, endings and the menus all lock the controls.
     private bool IsLocked() {
-        return mazeApp != null && (mazeApp.IsEnd() || mazeApp.IsSettingOpen());
+        // Stage select pauses time without counting as a setting.
+        return (mazeApp != null && (mazeApp.IsEnd() || mazeApp.IsSettingOpen())) || Time.timeScale == 0f;
     }
 
     void Update() {
@@ -91,8 +92,9 @@ public class PiyoKoroScript1 : MonoBehaviour {
         Rigidbody enemyRb = collision.gameObject.GetComponent<Rigidbody>();
         if (enemyRb != null && enemyRb.isKinematic) return;
 
-        // Landing from above: coming down with the player's middle over the enemy's middle.
-        if (rb.linearVelocity.y <= 0f && GetComponent<Collider>().bounds.center.y > collision.collider.bounds.center.y) {
+        // Landing from above: coming down with the player's middle over the enemy's middle. The tenth of a
+        // unit keeps two bodies that stand side by side on the floor from counting.
+        if (rb.linearVelocity.y <= 0f && GetComponent<Collider>().bounds.center.y > collision.collider.bounds.center.y + 0.1f) {
             EnemyMoveScript enemy = collision.gameObject.GetComponent<EnemyMoveScript>();
             if (enemy != null) {
                 enemy.Defeat();
