@@ -203,9 +203,9 @@ public class EnemyMoveScript : MonoBehaviour {
 
             if (goalTransform != null) {
                 float distToGoal = Vector3.Distance(transform.position, goalTransform.position);
-                // Inside avoidanceDist of the goal the heading is re-rolled every step.
+                // Inside avoidanceDist of the goal a heading toward the goal is re-rolled.
                 // FindNewDirection then rejects headings that move closer.
-                if (distToGoal < avoidanceDist) {
+                if (distToGoal < avoidanceDist && Vector3.Dot(moveDirection, goalTransform.position - transform.position) > 0f) {
                     FindNewDirection();
                 }
             }
@@ -251,9 +251,10 @@ public class EnemyMoveScript : MonoBehaviour {
             // Overlap in XZ pushes the enemy away at 5 × overlap depth. Radii 0.5 + 0.5 at
             // distance 0.6 gives a push of 2 units/s.
             if (dist < minDist) {
-                // An enemy more than 0.3 above the player gets a fixed upward velocity of 2 and
-                // skips the height clamp below.
-                if (eVec.y > pVec.y + 0.3f) {
+                // An enemy whose body is more than 0.3 above the player's gets a fixed upward
+                // velocity of 2 and skips the height clamp below. The bodies' centres are compared,
+                // since the two objects rest at different heights.
+                if ((ec != null ? ec.bounds.center.y : eVec.y) > (pc != null ? pc.bounds.center.y : pVec.y) + 0.3f) {
                     yCorrect = true;
                 }
 
