@@ -104,7 +104,6 @@ namespace UnityEngine {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
@@ -182,7 +181,7 @@ namespace UnityEngine {
             get { Refresh(); return worldRot; }
             set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
-        public Vector3 lossyScale { get { Refresh(); return worldScl; } }
+        internal Vector3 lossyScale { get { Refresh(); return worldScl; } }
         public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
@@ -226,7 +225,7 @@ namespace UnityEngine {
         public static float time => (float)timeAsDouble;
     }
 
-    public enum KeyCode { None = 0, Return = 13, Space = 32, P = 112, JoystickButton0 = 330, JoystickButton7 = 337 }
+    public enum KeyCode { Return = 13, Space = 32, P = 112, JoystickButton0 = 330, JoystickButton7 = 337 }
     public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
     public struct Touch {
         public Vector2 position;
@@ -290,9 +289,8 @@ namespace UnityEngine {
         public Color color = Color.white;
         public Texture mainTexture;
         public Vector2 mainTextureScale = new Vector2(1, 1);
-        public Shader shader;
-        public Material(Shader shader) { this.shader = shader; name = shader?.name; }
-        public Material(Material source) { shader = source.shader; name = source.name; color = source.color; mainTexture = source.mainTexture; mainTextureScale = source.mainTextureScale; }
+        public Material(Shader shader) { name = shader?.name; }
+        public Material(Material source) { name = source.name; color = source.color; mainTexture = source.mainTexture; mainTextureScale = source.mainTextureScale; }
     }
 
     public class Renderer : Component {

@@ -6,13 +6,12 @@ using System.Linq;
 
 namespace UnityEngine {
     public enum RigidbodyConstraints { None = 0, FreezeRotation = 112 }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public class Rigidbody : Component {
         public Vector3 linearVelocity;
         public Vector3 angularVelocity;
         public bool isKinematic;
-        public bool useGravity = true;
         public RigidbodyConstraints constraints;
     }
 
@@ -120,7 +119,7 @@ namespace UnityEngine {
             var colliders = Colliders();
             var bodies = colliders.OfType<SphereCollider>().Select(s => (s, rb: s.GetComponent<Rigidbody>())).Where(p => p.rb != null).ToList();
             foreach (var rb in bodies.Select(p => p.rb).Distinct().Where(rb => !rb.isKinematic)) {
-                if (rb.useGravity) rb.linearVelocity += gravity * dt;
+                rb.linearVelocity += gravity * dt;
                 rb.transform.position += rb.linearVelocity * dt;
             }
 
