@@ -17,6 +17,7 @@ public class PlayerTests {
         }
         Vector3 way = new[] { Vector3.left, Vector3.right, Vector3.back, Vector3.forward }.OrderBy(Free).Last();
         float Along() => Vector3.Dot(player.position - start, way);
+        foreach (var enemy in Game.Tagged("enemy")) Object.Destroy(enemy);
 
         game.Walk(way, 0.3f);
         Assert.True(Along() > 0.5f);
@@ -33,6 +34,7 @@ public class PlayerTests {
         int points = item.GetComponent<ItemScript>().scorePoints;
         maze.player.transform.position = new Vector3(item.transform.position.x + 1.2f, 0.9f, item.transform.position.z);
         maze.power = maze.initialPower - 5;
+        foreach (var enemy in Game.Tagged("enemy")) Object.Destroy(enemy);
 
         game.Walk(Vector3.left, 0.6f);
 

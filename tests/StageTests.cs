@@ -71,7 +71,8 @@ public class StageTests {
         Vector3 player = maze.player.transform.position;
         Assert.Equal(new Vector3(mid, 0.9f, mid), player);
         Assert.True(Enemies.Length > 0 && GameObject.Find("Fireworks(Clone)") && !Game.Tagged("ob_wall").Any());
-        Assert.All(Enemies, e => Assert.True(Across(e.transform.position, player) >= 4f));
+        // They are set down 4 away or more; two set down overlapping push each other up to a radius apart.
+        Assert.All(Enemies, e => Assert.True(Across(e.transform.position, player) >= 3.5f));
         Assert.Contains("EASY Mode Stage 12 Cleared!", maze.messageText.text);
 
         string shown = game.Run("wait 1", "press JoystickButton0", "wait 3");
@@ -107,6 +108,8 @@ public class StageTests {
         Assert.True(Enemies.Except(first).Single().transform.position.y > 5f, "dropped from the sky");
         first[0].transform.position = player.position + new Vector3(5f, 0.6f, 0f);
         first[1].transform.position = new Vector3(0.5f, 1.5f, mid + 10f);
+        // The third chaser goes out of sight, so that it neither pushes the player nor bumps the first.
+        first[2].transform.position = new Vector3(mid, 1.5f, 1.5f);
         typeof(EnemyMoveScript).GetField("moveDirection", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(first[1].GetComponent<EnemyMoveScript>(), Vector3.left);
         game.Run("wait 0.5");
         Assert.True(Game.Get<bool>(first[0].GetComponent<EnemyMoveScript>(), "isTracking"));

@@ -72,7 +72,8 @@ namespace UnityEngine {
                         var field = TMP_InputField.focused;
                         if (field == null || !field.gameObject.activeInHierarchy) return "no focused input field";
                         field.text = arg ?? "";
-                        field.onSubmit.Invoke(field.text);
+                        GameLoop.Queue(() => field.onSubmit.Invoke(field.text));
+                        GameLoop.Frame();
                         return null;
                     case "tap":
                         Input.SetTouches(new Touch { position = new Vector2(400, 300), phase = TouchPhase.Began });
