@@ -226,7 +226,7 @@ namespace UnityEngine {
     }
 
     public enum KeyCode { Return = 13, Space = 32, P = 112, JoystickButton0 = 330, JoystickButton7 = 337 }
-    public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
+    public enum TouchPhase { Began, Moved }
     public struct Touch {
         public Vector2 position;
         public Vector2 deltaPosition;
@@ -312,7 +312,7 @@ namespace UnityEngine {
         public static Material skybox;
     }
 
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightShadows { None, Soft }
     public class Light : Behaviour {
         public Color color = Color.white;
         public float intensity = 1f;

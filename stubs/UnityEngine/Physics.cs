@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine {
-    public enum RigidbodyConstraints { None = 0, FreezeRotation = 112 }
+    public enum RigidbodyConstraints { FreezeRotation = 112 }
     public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public class Rigidbody : Component {
