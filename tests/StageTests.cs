@@ -133,9 +133,9 @@ public class StageTests {
         using var game = new Game();
         var maze = game.Play(hard ? "HardButton" : "EasyButton");
         GameObject enemy = Enemies[0], other = Enemies[1];
-        EnemyMoveScript script = enemy.GetComponent<EnemyMoveScript>(), second = other.GetComponent<EnemyMoveScript>();
+        EnemyMoveScript script = enemy.GetComponent<EnemyMoveScript>();
         Transform player = maze.player.transform, goal = GameObject.Find("goal").transform;
-        second.SetSpeed(0f);
+        other.SetActive(false); // out of the way until the chase and the stomp are done
 
         // In lane (2, 6)'s open square by the outer wall: seen across it, then hidden behind the wall.
         Vector3 at = new Vector3(1.1f, 1.5f, 5.1f), seen = new Vector3(2.9f, 0.9f, 6.9f);
@@ -165,7 +165,7 @@ public class StageTests {
         game.Run("wait 0.5");
         Assert.False(text);
 
-        second.SetSpeed(hard ? maze.hardEnemySpeed : maze.baseEnemySpeed);
+        other.SetActive(true);
         game.Run("wait 0.6");
         if (hard) { // one that catches up with a standing player stays on the floor
             other.transform.position = at;
