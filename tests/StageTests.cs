@@ -135,6 +135,7 @@ public class StageTests {
         GameObject enemy = Enemies[0], other = Enemies[1];
         EnemyMoveScript script = enemy.GetComponent<EnemyMoveScript>();
         Transform player = maze.player.transform, goal = GameObject.Find("goal").transform;
+        Vector3 start = player.position;
         other.SetActive(false); // out of the way until the chase and the stomp are done
 
         // In lane (2, 6)'s open square by the outer wall: seen across it, then hidden behind the wall.
@@ -165,6 +166,7 @@ public class StageTests {
         game.Run("wait 0.5");
         Assert.False(text);
 
+        player.position = start; // bounced off the stomp, it would land on anything in the lane
         other.SetActive(true);
         game.Run("wait 0.6");
         if (hard) { // one that catches up with a standing player stays on the floor
