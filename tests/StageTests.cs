@@ -276,7 +276,7 @@ public class StageTests {
         return maze;
     }
 
-    private static string Code(Game game, string code) => game.Run("press P", "type " + code, "wait 3");
+    private static void Code(Game game, string code) => game.Run("press P", "type " + code, "wait 3");
 
     private static string Select(Game game, int stage) =>
         game.Run("press P", "type 7777", "slide StageSlider " + stage, "click StageStartButton", "wait 4");

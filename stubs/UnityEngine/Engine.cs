@@ -186,11 +186,11 @@ namespace UnityEngine {
         public Vector3 up => rotation * Vector3.up;
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
 
-        public Vector3 TransformPoint(Vector3 p) {
+        internal Vector3 TransformPoint(Vector3 p) {
             Refresh();
             return worldPos + worldRot * Vector3.Scale(worldScl, p);
         }
-        public Vector3 InverseTransformPoint(Vector3 p) {
+        internal Vector3 InverseTransformPoint(Vector3 p) {
             Refresh();
             Vector3 d = Quaternion.Inverse(worldRot) * (p - worldPos);
             return new Vector3(d.x / worldScl.x, d.y / worldScl.y, d.z / worldScl.z);
