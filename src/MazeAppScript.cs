@@ -69,6 +69,7 @@ public class MazeAppScript : MonoBehaviour
     private System.Random rnd;
     private bool endFlg = true;
     private int scoreAtStageStart = 0;
+    private Material wallMat;
 
     [Header("Sound Settings")]
     public AudioSource bgmSource; // BGM再生用
@@ -1237,9 +1238,13 @@ public class MazeAppScript : MonoBehaviour
         float wallWidth = 0.5f;
         float wallHeight = 2.0f;
         
-        // This material is used only when wallPrefab is missing and a primitive cube is created.
-        Material wallMat = new Material(Shader.Find("Universal Render Pipeline/Lit"));
-        wallMat.color = Color.gray;
+        // This material is used only when wallPrefab is missing and a primitive cube is created;
+        // it is made once and shared by every stage.
+        if (wallPrefab == null && wallMat == null)
+        {
+            wallMat = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+            wallMat.color = Color.gray;
+        }
 
         for (int y = 0; y < w; y++)
         {
@@ -1324,7 +1329,8 @@ public class MazeAppScript : MonoBehaviour
 
     /// <summary>
     /// Removes every object of the previous stage by tag and the goal by name; Destroy takes effect
-    /// at end of frame, so same-frame searches can still find them.
+    /// at end of frame, so same-frame searches can still find them. Enemies and items lose their tag
+    /// first, so that the auto-save in the same frame records only the new stage's.
     /// </summary>
     private void ClearExistingMaze()
     {
@@ -1335,10 +1341,10 @@ public class MazeAppScript : MonoBehaviour
         foreach (GameObject s in spheres) Destroy(s);
 
         GameObject[] enemies = GameObject.FindGameObjectsWithTag("enemy");
-        foreach (GameObject e in enemies) Destroy(e);
+        foreach (GameObject e in enemies) { e.tag = "Untagged"; Destroy(e); }
 
         GameObject[] items = GameObject.FindGameObjectsWithTag("item");
-        foreach (GameObject i in items) Destroy(i);
+        foreach (GameObject i in items) { i.tag = "Untagged"; Destroy(i); }
 
         GameObject previousGoal = GameObject.Find("goal");
         if (previousGoal != null) Destroy(previousGoal);
@@ -1793,6 +1799,8 @@ public class MazeAppScript : MonoBehaviour
                 isExtraStage = false;
                 totalEnemiesSpawnedInSector = 0;
                 totalEnemiesDefeatedInSector = 0;
+                // The same number would start as a restart; the extra stage's points are kept.
+                scoreAtStageStart = totalScore;
                 StartCoroutine(TransitionToNextStageRoutine(currentStage, false, false));
             }
             return;
@@ -4252,6 +4260,8 @@ public class MazeAppScript : MonoBehaviour
             // エクストラステージ後のエンディングなら、そのステージ番号から通常進行
             isExtraStage = false;
             nextStage = currentStage;
+            // The same number would start as a restart; the extra stage's points are kept.
+            scoreAtStageStart = totalScore;
         }
 
         totalEnemiesSpawnedInSector = 0;

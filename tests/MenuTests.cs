@@ -248,6 +248,14 @@ public class MenuTests {
         Assert.Equal(goal.ToString(), GameObject.Find("goal").transform.position.ToString());
 
         string after = Items();
+        // A later stage's retry brings back its own enemies and items alone, not also those of the stage before.
+        maze.StartStage(2);
+        game.Run("wait 3");
+        string second = Items() + " " + Game.Tagged("enemy").Length;
+        maze.LossPower(maze.power);
+        game.Run("wait 1.6", "click RetryButton", "wait 3");
+        Assert.Equal((2, second), (maze.currentStage, Items() + " " + Game.Tagged("enemy").Length));
+
         maze.LossPower(maze.power);
         Assert.Contains("Scene loaded: Main", game.Run("wait 1.6", "click TitleReturnButton", "wait 0.1"));
         Assert.StartsWith("Hi Score(EASY): 60", game.Play().scoreTextTMP.text);

@@ -122,8 +122,10 @@ public class StageTests {
         Clear(game);
         game.Run("wait 6.7");
         Assert.Contains("HARD Mode Stage 12 Cleared!", maze.messageText.text);
+        // The extra stage's points go on with the next stage.
+        int score = maze.totalScore += 50;
         game.Run("wait 1", "press Space", "wait 19", "click EndingNextStageButton", "wait 4");
-        Assert.Equal((false, "[HARD] Stage: 13"), (maze.isExtraStage, maze.stageTextTMP.text));
+        Assert.Equal((false, "[HARD] Stage: 13", score), (maze.isExtraStage, maze.stageTextTMP.text, maze.totalScore));
     }
 
     [Theory]
@@ -230,9 +232,10 @@ public class StageTests {
         Select(game, stage);
         maze.isExtraStage = extra;
         maze.totalEnemiesDefeatedInSector = allDefeated ? maze.totalEnemiesSpawnedInSector : 0;
+        maze.totalScore = 70;
         Clear(game);
         game.Run("wait 7");
-        Assert.Equal((next, nextExtra), (maze.currentStage, maze.isExtraStage));
+        Assert.Equal((next, nextExtra, 70), (maze.currentStage, maze.isExtraStage, maze.totalScore));
         Assert.Contains(text, maze.messageText.text);
     }
 
