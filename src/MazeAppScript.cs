@@ -986,8 +986,8 @@ public class MazeAppScript : MonoBehaviour
         }
 
         // One prefab kind per stage, rotating through enemyPrefabs by stage number.
-        GameObject current12GinkgePrefab = GetCurrentEnemyPrefab();
-        if (current12GinkgePrefab == null) return;
+        GameObject currentEnemyPrefab = GetCurrentEnemyPrefab();
+        if (currentEnemyPrefab == null) return;
 
         int size = baseSize + (currentStage - 1) * sizeIncrement;
         int spawnedCount = 0;
@@ -1034,7 +1034,7 @@ public class MazeAppScript : MonoBehaviour
                     }
                 }
 
-                GameObject enemy = Instantiate(current12GinkgePrefab, spawnPos, Quaternion.identity);
+                GameObject enemy = Instantiate(currentEnemyPrefab, spawnPos, Quaternion.identity);
                 enemy.name = "enemy";
                 enemy.tag = "enemy";
 
@@ -1671,14 +1671,14 @@ public class MazeAppScript : MonoBehaviour
                 targetSpeed = baseEnemySpeed + (currentStage - 1) * enemySpeedIncrement;
             }
 
-            GameObject current12GinkgePrefab = GetCurrentEnemyPrefab();
+            GameObject currentEnemyPrefab = GetCurrentEnemyPrefab();
             foreach (var e in data.enemies)
             {
                 // Saved enemies are respawned with the current stage's prefab, so the kind follows
                 // the stage rotation.
-                if (current12GinkgePrefab == null) break;
+                if (currentEnemyPrefab == null) break;
                 Vector3 ePos = new Vector3(e.x, e.y, e.z);
-                GameObject enemy = Instantiate(current12GinkgePrefab, ePos, Quaternion.identity);
+                GameObject enemy = Instantiate(currentEnemyPrefab, ePos, Quaternion.identity);
                 enemy.name = "enemy";
                 enemy.tag = "enemy";
 
@@ -2744,12 +2744,12 @@ public class MazeAppScript : MonoBehaviour
                 targetSpeed = baseEnemySpeed + (currentStage - 1) * enemySpeedIncrement;
             }
 
-            GameObject current12GinkgePrefab = GetCurrentEnemyPrefab();
+            GameObject currentEnemyPrefab = GetCurrentEnemyPrefab();
             foreach (var e in data.enemies)
             {
-                if (current12GinkgePrefab == null) break;
+                if (currentEnemyPrefab == null) break;
                 Vector3 ePos = new Vector3(e.x, e.y, e.z);
-                GameObject enemy = Instantiate(current12GinkgePrefab, ePos, Quaternion.identity);
+                GameObject enemy = Instantiate(currentEnemyPrefab, ePos, Quaternion.identity);
                 enemy.name = "enemy";
                 enemy.tag = "enemy";
 
