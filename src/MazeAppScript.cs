@@ -563,8 +563,8 @@ public class MazeAppScript : MonoBehaviour
 
         if (mainCamera != null)
         {
-            MonoBehaviour[] enemyScripts = mainCamera.GetComponents<MonoBehaviour>();
-            foreach (var script in enemyScripts) script.enabled = true;
+            MonoBehaviour[] cameraScripts = mainCamera.GetComponents<MonoBehaviour>();
+            foreach (var script in cameraScripts) script.enabled = true;
         }
         RenderSettings.fog = false; 
         if (bgmSource != null) bgmSource.Stop();
@@ -3768,8 +3768,8 @@ public class MazeAppScript : MonoBehaviour
         // カメラ操作スクリプトのロック
         if (mainCamera != null)
         {
-            MonoBehaviour[] enemyScripts = mainCamera.GetComponents<MonoBehaviour>();
-            foreach (var script in enemyScripts)
+            MonoBehaviour[] cameraScripts = mainCamera.GetComponents<MonoBehaviour>();
+            foreach (var script in cameraScripts)
                 if (script != this) script.enabled = false;
         }
 
@@ -3904,8 +3904,8 @@ public class MazeAppScript : MonoBehaviour
         // カメラ操作スクリプトのロック
         if (mainCamera != null)
         {
-            MonoBehaviour[] enemyScripts = mainCamera.GetComponents<MonoBehaviour>();
-            foreach (var script in enemyScripts)
+            MonoBehaviour[] cameraScripts = mainCamera.GetComponents<MonoBehaviour>();
+            foreach (var script in cameraScripts)
                 if (script != this) script.enabled = false;
         }
 
