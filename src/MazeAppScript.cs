@@ -772,7 +772,7 @@ public class MazeAppScript : MonoBehaviour
         // so the player always starts at the open cell nearest the middle; with no open cell the
         // centre is used as is.
         int centerPoint = w / 2;
-        int spawnY = centerPoint;
+        int spawnX = centerPoint;
         int spawnZ = centerPoint;
         bool foundSpawn = false;
 
@@ -784,9 +784,8 @@ public class MazeAppScript : MonoBehaviour
                 {
                     if (x >= 0 && x < w && y >= 0 && y < w && !data[x, y])
                     {
-                        // The grid index x maps to world X and y to world Z, hence the names
-                        // spawnY/spawnZ holding the two horizontal coordinates.
-                        spawnY = x;
+                        // The grid index x maps to world X and y to world Z.
+                        spawnX = x;
                         spawnZ = y;
                         foundSpawn = true;
                         break;
@@ -806,7 +805,7 @@ public class MazeAppScript : MonoBehaviour
                 playerRb.isKinematic = false;
                 playerRb.linearVelocity = Vector3.zero;
             }
-            player.transform.position = new Vector3(spawnY, 0.9f, spawnZ);
+            player.transform.position = new Vector3(spawnX, 0.9f, spawnZ);
         }
 
         if (groundRenderer != null)
