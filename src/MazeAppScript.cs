@@ -1245,19 +1245,18 @@ public class MazeAppScript : MonoBehaviour
             wallMat.color = Color.gray;
         }
 
-        for (int y = 0; y < w; y++)
+        for (int x = 0; x < w; x++)
         {
-            for (int x = 0; x < w; x++)
+            for (int y = 0; y < w; y++)
             {
-                // Here y indexes world X and x world Z, consistent with data[x, z] elsewhere.
-                if (data[y, x])
+                if (data[x, y])
                 {
-                    GameObject wall = wallPrefab != null ? Instantiate(wallPrefab, new Vector3(y, wallHeight / 2f, x), Quaternion.identity) : GameObject.CreatePrimitive(PrimitiveType.Cube);
+                    GameObject wall = wallPrefab != null ? Instantiate(wallPrefab, new Vector3(x, wallHeight / 2f, y), Quaternion.identity) : GameObject.CreatePrimitive(PrimitiveType.Cube);
                     wall.tag = "ob_wall";
                     wall.transform.SetParent(this.transform);
                     // Position is set after instantiating to lift the piece by dropHeight, so a
                     // prefab wall also starts raised for the drop animation.
-                    wall.transform.position = new Vector3(y, (wallHeight / 2f) + dropHeight, x);
+                    wall.transform.position = new Vector3(x, (wallHeight / 2f) + dropHeight, y);
                     wall.transform.localScale = new Vector3(wallWidth, wallHeight, wallWidth);
                     
                     if (wallPrefab == null) wall.GetComponent<Renderer>().material = wallMat;
@@ -1276,12 +1275,12 @@ public class MazeAppScript : MonoBehaviour
                         fallingObjects.Add(wall.transform);
                     }
 
-                    if (y + 1 < w && data[y + 1, x])
+                    if (x + 1 < w && data[x + 1, y])
                     {
-                        GameObject midWallX = wallPrefab != null ? Instantiate(wallPrefab, new Vector3(y + 0.5f, wallHeight / 2f, x), Quaternion.identity) : GameObject.CreatePrimitive(PrimitiveType.Cube);
+                        GameObject midWallX = wallPrefab != null ? Instantiate(wallPrefab, new Vector3(x + 0.5f, wallHeight / 2f, y), Quaternion.identity) : GameObject.CreatePrimitive(PrimitiveType.Cube);
                         midWallX.tag = "ob_wall";
                         midWallX.transform.SetParent(this.transform);
-                        midWallX.transform.position = new Vector3(y + 0.5f, (wallHeight / 2f) + dropHeight, x);
+                        midWallX.transform.position = new Vector3(x + 0.5f, (wallHeight / 2f) + dropHeight, y);
                         // Fills the half-unit gap between neighbouring pillars: 1 - 0.5 = 0.5
                         // long, centred at the midpoint.
                         midWallX.transform.localScale = new Vector3(1f - wallWidth, wallHeight, wallWidth);
@@ -1300,12 +1299,12 @@ public class MazeAppScript : MonoBehaviour
                         }
                     }
 
-                    if (x + 1 < w && data[y, x + 1])
+                    if (y + 1 < w && data[x, y + 1])
                     {
-                        GameObject midWallY = wallPrefab != null ? Instantiate(wallPrefab, new Vector3(y, wallHeight / 2f, x + 0.5f), Quaternion.identity) : GameObject.CreatePrimitive(PrimitiveType.Cube);
+                        GameObject midWallY = wallPrefab != null ? Instantiate(wallPrefab, new Vector3(x, wallHeight / 2f, y + 0.5f), Quaternion.identity) : GameObject.CreatePrimitive(PrimitiveType.Cube);
                         midWallY.tag = "ob_wall";
                         midWallY.transform.SetParent(this.transform);
-                        midWallY.transform.position = new Vector3(y, (wallHeight / 2f) + dropHeight, x + 0.5f);
+                        midWallY.transform.position = new Vector3(x, (wallHeight / 2f) + dropHeight, y + 0.5f);
                         midWallY.transform.localScale = new Vector3(wallWidth, wallHeight, 1f - wallWidth);
                         
                         if (wallPrefab == null) midWallY.GetComponent<Renderer>().material = wallMat;
