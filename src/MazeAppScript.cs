@@ -1188,19 +1188,19 @@ public class MazeAppScript : MonoBehaviour
     /// </summary>
     private Transform SetupGoal(int w, int goal_n)
     {
-        float gh = 2.0f;
+        float g1 = 2.0f;
         float g2 = w - 3.0f;
-        float gh2 = 0.0f;
-        float ww = w - 1.0f;
+        float goalY = 0.0f;
+        float farBorder = w - 1.0f;
 
         // The index order must match the goal_n branches in CreateMazeData; e.g. goal_n 1 is at (w
         // - 3, 0, w - 1), the far Z side.
         Vector3[] goalPositions = new Vector3[]
         {
-            new Vector3(gh, gh2, 0f),
-            new Vector3(g2, gh2, ww),
-            new Vector3(0f, gh2, g2),
-            new Vector3(ww, gh2, gh)
+            new Vector3(g1, goalY, 0f),
+            new Vector3(g2, goalY, farBorder),
+            new Vector3(0f, goalY, g2),
+            new Vector3(farBorder, goalY, g1)
         };
 
         float yRotation = 0f;
