@@ -121,8 +121,8 @@ public class EnemyMoveScript : MonoBehaviour {
                 // ✅ 進路から左右に「0.4f」オフセットした位置でもRaycastを飛ばし、
                 // 壁の角に体の中心がかすめて目線だけが壁からはみ出しているケースを確実に捉えます
                 Vector3 toPlayerNorm = toPlayer.normalized;
-                Vector3 tempDir = new Vector3(toPlayer.x, 0, toPlayer.z).normalized;
-                Vector3 rightVec = Vector3.Cross(Vector3.up, tempDir).normalized * 0.4f;
+                Vector3 flatSightDir = new Vector3(toPlayer.x, 0, toPlayer.z).normalized;
+                Vector3 rightVec = Vector3.Cross(Vector3.up, flatSightDir).normalized * 0.4f;
                 // Sight passes if any of the three rays (centre, 0.4 left, 0.4 right) reaches the
                 // player without a wall. RaycastAll lets non-wall hits in between pass through.
                 Vector3[] rayOffsets = { Vector3.zero, rightVec, -rightVec };
@@ -219,8 +219,8 @@ public class EnemyMoveScript : MonoBehaviour {
             // (W=20 gives x=10, z=10).
             bool falling = !Physics.Raycast(transform.position + moveDirection.normalized * 1.5f + Vector3.up * 1f, Vector3.down, 3.0f);
             if (falling) {
-                float cs = mazeApp.currentMazeW / 2f;
-                Vector3 toCenter = new Vector3(cs, transform.position.y, cs) - transform.position;
+                float center = mazeApp.currentMazeW / 2f;
+                Vector3 toCenter = new Vector3(center, transform.position.y, center) - transform.position;
                 toCenter.y = 0;
                 moveDirection = toCenter.normalized;
                 isTracking = false;
@@ -330,8 +330,7 @@ public class EnemyMoveScript : MonoBehaviour {
         SphereCollider sc = GetComponent<SphereCollider>();
         float eRad = 0.35f;
         if (sc != null) {
-            Bounds b = sc.bounds;
-            sensePos = b.center;
+            sensePos = sc.bounds.center;
         } else {
             sensePos += Vector3.up * 0.5f;
         }
