@@ -44,13 +44,13 @@ public class EnemyMoveScript : MonoBehaviour {
             // FixedUpdate, so collisions cannot tip it over.
             rb.constraints = RigidbodyConstraints.FreezeRotation;
         }
-        // ✅ 重要：Start() の最初で MazeAppScript をキャッシュしないと、開始時フラグを正しく読めません
+        // 重要：Start() の最初で MazeAppScript をキャッシュしないと、開始時フラグを正しく読めません
         mazeApp = FindObjectOfType<MazeAppScript>();
         if (mazeApp != null) {
             playerRef = mazeApp.player;
         }
         
-        // ✅ 不規則な動きのためのランダムオフセットを決定
+        // 不規則な動きのためのランダムオフセットを決定
         randomWobbleOffset = Random.Range(0f, 100f);
         
         FindNewDirection();
@@ -118,7 +118,7 @@ public class EnemyMoveScript : MonoBehaviour {
             playerDist = toPlayer.magnitude;
 
             if (playerDist <= triggerDistance) {
-                // ✅ 進路から左右に「0.4f」オフセットした位置でもRaycastを飛ばし、
+                // 進路から左右に「0.4f」オフセットした位置でもRaycastを飛ばし、
                 // 壁の角に体の中心がかすめて目線だけが壁からはみ出しているケースを確実に捉えます
                 Vector3 toPlayerNorm = toPlayer.normalized;
                 Vector3 flatSightDir = new Vector3(toPlayer.x, 0, toPlayer.z).normalized;
@@ -142,7 +142,6 @@ public class EnemyMoveScript : MonoBehaviour {
                     }
                 }
 
-                // ✅ 【视线判定の穴を完全に塞ぐ】
                 // 視線を検知した場合、必ず「体そのもの」が壁や柱にめり込んでいないかを
                 // SphereCastAll（球体キャスト）で精査し、めり込んでいれば確実にブロックします。
                 if (inSight) {
@@ -167,12 +166,12 @@ public class EnemyMoveScript : MonoBehaviour {
         // check is skipped for this step.
         if (inSight) {
             isTracking = true;
-            // ✅ 体の中心までカバーした「pathClear」状態の時のみ、直接追跡を実施
+            // 体の中心までカバーした「pathClear」状態の時のみ、直接追跡を実施
             // そうでない場合は従来のデッドロック回避パトロールへ
             if (pathClear) {
                 Vector3 trackGoal = playerRef.transform.position;
 
-                // ✅ ExtraStageの場合は、斜め・直線移動を徹底するためのランダム不規則動きを1フレームごとに行う
+                // ExtraStageの場合は、斜め・直線移動を徹底するためのランダム不規則動きを1フレームごとに行う
                 if (mazeApp.isExtraStage) {
                     Vector3 toPlayer = playerRef.transform.position - transform.position;
                     Vector3 toPlayerFlat = toPlayer.normalized;
@@ -212,7 +211,7 @@ public class EnemyMoveScript : MonoBehaviour {
         }
 
         // --- 移動ベクトル ---
-        // ✅ ExtraStageの場合、進行方向の目前（1.5m）に「床」が存在するか事前確認し、床の有効スペースを逸脱する場合は迷子折り返しリダイレクトを行う
+        // ExtraStageの場合、進行方向の目前（1.5m）に「床」が存在するか事前確認し、床の有効スペースを逸脱する場合は迷子折り返しリダイレクトを行う
         if (mazeApp != null && mazeApp.isExtraStage && moveDirection != Vector3.zero) {
             // Probes from 1.5 ahead and 1 up, straight down for 3 units. No hit means no floor
             // there. The enemy then turns toward the XZ point at half currentMazeW on both axes
@@ -350,7 +349,7 @@ public class EnemyMoveScript : MonoBehaviour {
             foreach (var hit in hits) {
                 if (hit.collider.gameObject == gameObject) continue;
                 
-                // ✅ 方向転換時でも、プレイヤー・アイテム・ゴールを障害物から除外し、目線バグと方向転換エラーを防ぐ
+                // 方向転換時でも、プレイヤー・アイテム・ゴールを障害物から除外し、目線バグと方向転換エラーを防ぐ
                 if (hit.collider.CompareTag("item") || hit.collider.CompareTag("goal") || hit.collider.CompareTag("Player")) continue;
                 
                 isBlocked = true;

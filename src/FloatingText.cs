@@ -10,7 +10,7 @@ public class FloatingText : MonoBehaviour {
     private float duration = 1f;    // 表示時間
     private float timer;
 
-    // ✅ 違うテキストに貼られているエラーを防ぐため、あえて Text ではなく TextMeshPro で定義します
+    // 違うテキストに貼られているエラーを防ぐため、あえて Text ではなく TextMeshPro で定義します
     [SerializeField] private TextMeshPro textMesh; 
 
     void Awake() {
@@ -50,7 +50,7 @@ public class FloatingText : MonoBehaviour {
             Destroy(gameObject);
         }
 
-        // ✅ カメラの方向に合わせて常に正面を向く（消えかけ・裏表対策）
+        // カメラの方向に合わせて常に正面を向く（消えかけ・裏表対策）
         // Update() 内で毎フレーム見ることで、生成直後の角度ズレや一瞬消えるバグを防ぎます。
         if (Camera.main != null) {
             // Copying the camera's forward keeps the text parallel to the view plane instead of

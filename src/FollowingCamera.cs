@@ -44,7 +44,7 @@ public class FollowingCamera : MonoBehaviour {
 
         MazeAppScript mazeApp = FindObjectOfType<MazeAppScript>();
         if (mazeApp != null) {
-            // ✅ 設定画面（Pause）表示中はカメラの追従とズームを完全にロック（ドリフトレーションを防ぐ）
+            // 設定画面（Pause）表示中はカメラの追従とズームを完全にロック（ドリフトを防ぐ）
             if (mazeApp.IsSettingOpen() || Time.timeScale == 0f) {
                 return;
             }

@@ -7,7 +7,7 @@ public class GoalDoorScript : MonoBehaviour {
     [SerializeField] private float openSpeed = 0.5f; 
     [SerializeField] private float openAngle = -90f;
     
-    // ✅ エディタで「AppearingArea（出現エリア）」を割り当てるための変数
+    // エディタで「AppearingArea（出現エリア）」を割り当てるための変数
     [Header("Settings")]
     [SerializeField] private GameObject exitObject;
 

@@ -7,7 +7,7 @@ public class ItemScript : MonoBehaviour {
     [Header("Individual Appearance Settings")]
     public float heightOffset;    // 個別の高さ（初期値 ItemSpear=0.5、ItemSand=0.25）
     public float rotationSpeed;   // 個別の回転速度（初期値 ItemSpear=100、ItemSand=30）
-    public int itemType; // ✅ 0:Spear, 1:Dessert, 2:BigSandGlass
+    public int itemType; // 0:Spear, 1:Dessert, 2:BigSandGlass
     /// <summary>
     /// スポナー側から個別の状態パラメータを流し込むためのメソッド
     /// </summary>
