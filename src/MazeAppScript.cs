@@ -3749,12 +3749,12 @@ public class MazeAppScript : MonoBehaviour
                 GameObject prefab = enemyPrefabs[count % enemyPrefabs.Length];
                 if (prefab == null) continue;
 
-                float r1 = UnityEngine.Random.Range(2.0f, currentMazeW - 2.0f);
-                float r2 = UnityEngine.Random.Range(2.0f, currentMazeW - 2.0f);
+                float randX = UnityEngine.Random.Range(2.0f, currentMazeW - 2.0f);
+                float randZ = UnityEngine.Random.Range(2.0f, currentMazeW - 2.0f);
                 float center = currentMazeW / 2f;
                 
-                Vector3 spawnPos = new Vector3(r1, 1.5f, r2);
-                if (Vector3.Distance(new Vector3(r1, 0, r2), new Vector3(center, 0, center)) < 4.0f) continue;
+                Vector3 spawnPos = new Vector3(randX, 1.5f, randZ);
+                if (Vector3.Distance(new Vector3(randX, 0, randZ), new Vector3(center, 0, center)) < 4.0f) continue;
 
                 GameObject enemy = Instantiate(prefab, spawnPos, Quaternion.identity);
                 enemy.transform.LookAt(new Vector3(center, 1.5f, center)); // 中央を向かせる
@@ -3885,12 +3885,12 @@ public class MazeAppScript : MonoBehaviour
                 GameObject prefab = enemyPrefabs[count % enemyPrefabs.Length];
                 if (prefab == null) continue;
 
-                float r1 = UnityEngine.Random.Range(2.0f, currentMazeW - 2.0f);
-                float r2 = UnityEngine.Random.Range(2.0f, currentMazeW - 2.0f);
+                float randX = UnityEngine.Random.Range(2.0f, currentMazeW - 2.0f);
+                float randZ = UnityEngine.Random.Range(2.0f, currentMazeW - 2.0f);
                 float center = currentMazeW / 2f;
                 
-                Vector3 spawnPos = new Vector3(r1, 1.5f, r2);
-                if (Vector3.Distance(new Vector3(r1, 0, r2), new Vector3(center, 0, center)) < 4.0f) continue;
+                Vector3 spawnPos = new Vector3(randX, 1.5f, randZ);
+                if (Vector3.Distance(new Vector3(randX, 0, randZ), new Vector3(center, 0, center)) < 4.0f) continue;
 
                 GameObject enemy = Instantiate(prefab, spawnPos, Quaternion.identity);
                 enemy.transform.LookAt(new Vector3(center, 1.5f, center)); // 中央を向かせる
