@@ -1473,17 +1473,17 @@ public class MazeAppScript : MonoBehaviour
 
     private void UpdateGameOverScale()
     {
-        float s = 1.1f;
+        float scaleFactor = 1.1f;
         if (retryButtonObj != null)
         {
             // Accepts both the hover ids 10/11 and the menu indices 0/1.
-            retryButtonObj.transform.localScale = (gameOverSelectIndex == 10 || gameOverSelectIndex == 0) ? gameOverRetryBtnInitScale * s : gameOverRetryBtnInitScale;
+            retryButtonObj.transform.localScale = (gameOverSelectIndex == 10 || gameOverSelectIndex == 0) ? gameOverRetryBtnInitScale * scaleFactor : gameOverRetryBtnInitScale;
             Image img = retryButtonObj.GetComponent<Image>();
             if (img != null) img.color = (gameOverSelectIndex == 10 || gameOverSelectIndex == 0) ? selectedColor : normalColor;
         }
         if (titleReturnButtonObj != null)
         {
-            titleReturnButtonObj.transform.localScale = (gameOverSelectIndex == 11 || gameOverSelectIndex == 1) ? gameOverTitleBtnInitScale * s : gameOverTitleBtnInitScale;
+            titleReturnButtonObj.transform.localScale = (gameOverSelectIndex == 11 || gameOverSelectIndex == 1) ? gameOverTitleBtnInitScale * scaleFactor : gameOverTitleBtnInitScale;
             Image img = titleReturnButtonObj.GetComponent<Image>();
             if (img != null) img.color = (gameOverSelectIndex == 11 || gameOverSelectIndex == 1) ? selectedColor : normalColor;
         }
@@ -4228,16 +4228,16 @@ public class MazeAppScript : MonoBehaviour
 
     private void UpdateEndingScale()
     {
-        float s = 1.1f;
+        float scaleFactor = 1.1f;
         if (endingNextStageButtonObj != null)
         {
-            endingNextStageButtonObj.transform.localScale = (endingSelectIndex == 20 || endingSelectIndex == 0) ? endingNextStageBtnInitScale * s : endingNextStageBtnInitScale;
+            endingNextStageButtonObj.transform.localScale = (endingSelectIndex == 20 || endingSelectIndex == 0) ? endingNextStageBtnInitScale * scaleFactor : endingNextStageBtnInitScale;
             Image img = endingNextStageButtonObj.GetComponent<Image>();
             if (img != null) img.color = (endingSelectIndex == 20 || endingSelectIndex == 0) ? selectedColor : normalColor;
         }
         if (endingTitleButtonObj != null)
         {
-            endingTitleButtonObj.transform.localScale = (endingSelectIndex == 21 || endingSelectIndex == 1) ? endingTitleBtnInitScale * s : endingTitleBtnInitScale;
+            endingTitleButtonObj.transform.localScale = (endingSelectIndex == 21 || endingSelectIndex == 1) ? endingTitleBtnInitScale * scaleFactor : endingTitleBtnInitScale;
             Image img = endingTitleButtonObj.GetComponent<Image>();
             if (img != null) img.color = (endingSelectIndex == 21 || endingSelectIndex == 1) ? selectedColor : normalColor;
         }
