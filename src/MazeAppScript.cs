@@ -991,8 +991,7 @@ public class MazeAppScript : MonoBehaviour
         int size = baseSize + (currentStage - 1) * sizeIncrement;
         int spawnedCount = 0;
         int safetyCount = 0;
-        // Default speed is always overwritten by the mode branch below.
-        float targetSpeed = 2.0f; 
+        float targetSpeed;
 
         if (isHardMode)
         {
@@ -1069,7 +1068,6 @@ public class MazeAppScript : MonoBehaviour
 
         // 現在のステージに応じた迷路サイズ
         int size = baseSize + (currentStage - 1) * sizeIncrement;
-        float targetSpeed = extraEnemySpeed;
 
         // 初期スポーンは敵の種類ごとに1体ずつ
         for (int i = 0; i < enemyPrefabs.Length; i++)
@@ -1077,14 +1075,14 @@ public class MazeAppScript : MonoBehaviour
             GameObject prefab = enemyPrefabs[i];
             if (prefab == null) continue;
 
-            SpawnSingleExtraEnemy(prefab, data, w, size, targetSpeed, goalT, false);
+            SpawnSingleExtraEnemy(prefab, data, w, size, extraEnemySpeed, goalT, false);
         }
 
         // トータル最大数を種類数の 4 倍に設定
         int maxEnemies = enemyPrefabs.Length * 4;
 
         // 時間経過で追加スポーンするコルーチンを起動
-        StartCoroutine(SpawnExtraEnemyRoutine(data, w, size, targetSpeed, goalT, maxEnemies));
+        StartCoroutine(SpawnExtraEnemyRoutine(data, w, size, extraEnemySpeed, goalT, maxEnemies));
     }
 
     /// <summary>
@@ -1659,7 +1657,7 @@ public class MazeAppScript : MonoBehaviour
         }
         else
         {
-            float targetSpeed = 2.0f; 
+            float targetSpeed;
             if (isHardMode)
             {
                 targetSpeed = hardEnemySpeed + (currentStage - 1) * hardSpeedIncrement;
@@ -2732,7 +2730,7 @@ public class MazeAppScript : MonoBehaviour
         }
         else
         {
-            float targetSpeed = 2.0f; 
+            float targetSpeed;
             if (isHardMode)
             {
                 targetSpeed = hardEnemySpeed + (currentStage - 1) * hardSpeedIncrement;
